@@ -16,7 +16,7 @@ using System.Windows.Forms;
 namespace Updater
 {
     // メインフォーム
-    public class MainForm : Form
+    public partial class MainForm : Form
     {
         //  システム情報
 
