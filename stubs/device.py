@@ -25,7 +25,7 @@ class Device:
         self.board = board
         self.versions = versions
         self.store = store
-        self.target_versions = None
+        self.target_versions = {}
         self.partition = None
         self.receiving = None
         self.buffer = b""
@@ -79,8 +79,8 @@ class Device:
             self.receiving = parse_file_info(argument)
             self.reply("Update User File Ack")
         elif line == "Update Finished":
-            self.versions.update(self.target_versions or {})
-            self.target_versions = None
+            self.versions.update(self.target_versions)
+            self.target_versions = {}
             self.reply("Update Finished Ack")
         else:
             self.reply("Unknown Command Error")
