@@ -101,11 +101,14 @@ namespace Updater.Tests
             return boxes[0];
         }
 
+        // Execute ends with the completion text, or with a message box.
+        bool ExecuteEnded() => HasLabel( update_completed ) || boxes.Count > 0;
+
         void ClickExecuteUntilDone()
         {
             boxes.Clear();
             Button( "Execute" ).PerformClick();
-            PumpUntil( () => HasLabel( update_completed ) || boxes.Count > 0 );
+            PumpUntil( ExecuteEnded );
         }
 
         static byte[] Bundled( string resourceName )
@@ -232,7 +235,7 @@ namespace Updater.Tests
 
             Assert.False( form.IsDisposed );
             Assert.True( form.Visible );
-            PumpUntil( () => HasLabel( update_completed ) || boxes.Count > 0 );
+            PumpUntil( ExecuteEnded );
         }
     }
 }
