@@ -148,7 +148,7 @@ namespace Updater
             InitializeComponent();
 
             // バージョン情報を取得
-            (string sysVersion, string fipVersion, string fslbVersion) versionCurrent = ReadFileVersion();
+            (string sysVersion, string fipVersion, string fsblVersion) versionCurrent = ReadFileVersion();
             // FORM情報
             this.Text = "Fabrikam NEURIG System Updater";
             if ( versionCurrent.sysVersion != version_unknown )
@@ -417,10 +417,10 @@ namespace Updater
             // BoardTable
             Dictionary<int, string> boardTable = ReadBoardTable();
             // アップデートターゲットバージョン
-            (string sysVersion, string fipVersion, string fslbVersion) = ReadFileVersion();
+            (string sysVersion, string fipVersion, string fsblVersion) = ReadFileVersion();
             string fileSystem = sysVersion;
             string fileFip = fipVersion;
-            string fileFsbl = fslbVersion;
+            string fileFsbl = fsblVersion;
             // 実行
             isUpdating = true;
             executeButton.Enabled = false;
@@ -654,10 +654,10 @@ namespace Updater
                                 }
 
                                 port.Close();
-                                (string sysVersion, string fipVersion, string fslbVersion) versionCurrent = ReadFileVersion();
+                                (string sysVersion, string fipVersion, string fsblVersion) versionCurrent = ReadFileVersion();
                                 string versionSystem = versionCurrent.sysVersion;
                                 string versionFip = versionCurrent.fipVersion;
-                                string versionFsbl = versionCurrent.fslbVersion;
+                                string versionFsbl = versionCurrent.fsblVersion;
 
                                 string versionSystemDisplay = version_display_label_system + ": " + deviceVersionSystem;
                                 // SYSTEM always shows the bundled version when one is known, even
@@ -753,15 +753,15 @@ namespace Updater
 
         // Version.txt 読み込み: key=value 形式のファイルから各バージョンを取り出す
 
-        (string sysVersion, string fipVersion, string fslbVersion) ReadFileVersion()
+        (string sysVersion, string fipVersion, string fsblVersion) ReadFileVersion()
         {
             string sysVersion = version_unknown;
             string fipVersion = version_unknown;
-            string fslbVersion = version_unknown;
+            string fsblVersion = version_unknown;
 
             byte[] data = FirmwareLoad("", version_file_name);
             if ( data == null )
-                return (sysVersion, fipVersion, fslbVersion);
+                return (sysVersion, fipVersion, fsblVersion);
 
             string content = Encoding.UTF8.GetString(data);
             foreach ( string line in content.Split('\n') )
@@ -774,9 +774,9 @@ namespace Updater
                 string val = line.Substring(eq + 1).Trim();
                 if ( key == version_file_key_system ) sysVersion = val;
                 else if ( key == version_file_key_fip ) fipVersion = val;
-                else if ( key == version_file_key_fsbl ) fslbVersion = val;
+                else if ( key == version_file_key_fsbl ) fsblVersion = val;
             }
-            return (sysVersion, fipVersion, fslbVersion);
+            return (sysVersion, fipVersion, fsblVersion);
         }
 
         string ResolveResourceName(string folder, string fileName)
