@@ -382,20 +382,20 @@ namespace Updater
                 {
                     using ( device )
                     {
-                        // キャプション例: "マルチUSBオーディオデバイス (COM12)"
-                        string caption = device["PNPDeviceID"]?.ToString() ?? "";
-                        if ( !caption.Contains($"VID_{vid}") ||
-                            !caption.Contains($"PID_{pid}") )
+                        string deviceId = device["PNPDeviceID"]?.ToString() ?? "";
+                        if ( !deviceId.Contains($"VID_{vid}") ||
+                            !deviceId.Contains($"PID_{pid}") )
                             continue;
-                        string caption2 = device["Caption"]?.ToString() ?? "";
-                        int start = caption2.IndexOf( "(COM", StringComparison.Ordinal );
+                        // キャプション例: "マルチUSBオーディオデバイス (COM12)"
+                        string caption = device["Caption"]?.ToString() ?? "";
+                        int start = caption.IndexOf( "(COM", StringComparison.Ordinal );
                         if ( start != -1 )
                         {
-                            int end = caption2.IndexOf( ')', start );
+                            int end = caption.IndexOf( ')', start );
                             if ( end != -1 )
                             {
                                 // "COM12" 形式を返す
-                                return caption2.Substring( start + 1, end - start - 1 );
+                                return caption.Substring( start + 1, end - start - 1 );
                             }
                         }
                     }
