@@ -223,8 +223,8 @@ namespace Updater
         private void LayoutControls()
         {
             int margin = LogicalToDeviceUnits(window_margin);          // 左右上下マージン
-            int margin2 = LogicalToDeviceUnits(guide_spacing_top);     // ガイド上余白
-            int margin3 = LogicalToDeviceUnits(guide_spacing_bottom);  // ガイド下余白
+            int guideSpacingTop = LogicalToDeviceUnits(guide_spacing_top);     // ガイド上余白
+            int guideSpacingBottom = LogicalToDeviceUnits(guide_spacing_bottom);  // ガイド下余白
             int columnWidth = LogicalToDeviceUnits(guide_column_width);
             int columnGap = LogicalToDeviceUnits(guide_column_gap);
             int imageMarginX = ( columnWidth - LogicalToDeviceUnits(guide_image_width) ) / 2;
@@ -250,7 +250,7 @@ namespace Updater
 
             // 進捗バー
             progressBar.Location = new Point( margin, y );
-            y = progressBar.Bottom + margin2;
+            y = progressBar.Bottom + guideSpacingTop;
 
             // All captions get the height of the tallest one, so the images in every column line
             // up on one row.
@@ -274,7 +274,7 @@ namespace Updater
             PlaceGuideCaption(guideDoneLabel, doneColumnX, y, columnWidth);
             guideDonePicture.Location = new Point(doneColumnX + imageMarginX, guideTop);
 
-            y = guideDonePicture.Bottom + margin3;
+            y = guideDonePicture.Bottom + guideSpacingBottom;
 
             // 実行ボタン
             // バージョンチェックボタン
