@@ -418,9 +418,6 @@ namespace Updater
             Dictionary<int, string> boardTable = ReadBoardTable();
             // アップデートターゲットバージョン
             (string sysVersion, string fipVersion, string fsblVersion) = ReadFileVersion();
-            string fileSystem = sysVersion;
-            string fileFip = fipVersion;
-            string fileFsbl = fsblVersion;
             // 実行
             isUpdating = true;
             executeButton.Enabled = false;
@@ -453,32 +450,32 @@ namespace Updater
                         return;
                     }
                     // アップデート対象
-                    bool updateSystem = fileSystem != version_unknown;
-                    bool updateFip = fileFip != version_unknown;
-                    bool updateFsbl = fileFsbl != version_unknown;
+                    bool updateSystem = sysVersion != version_unknown;
+                    bool updateFip = fipVersion != version_unknown;
+                    bool updateFsbl = fsblVersion != version_unknown;
                     // アップデートバージョン
                     string updateVersion = "";
                     if ( updateFsbl )
-                        updateVersion = updateVersion + version_command_prefix_fsbl + fileFsbl;
+                        updateVersion = updateVersion + version_command_prefix_fsbl + fsblVersion;
                     if ( updateFip )
                     {
                         if ( updateVersion.Length > 0 ) updateVersion += "_";
-                        updateVersion = updateVersion + version_command_prefix_fip + fileFip;
+                        updateVersion = updateVersion + version_command_prefix_fip + fipVersion;
                     }
                     if ( updateSystem )
                     {
                         if ( updateVersion.Length > 0 ) updateVersion += "_";
-                        updateVersion = updateVersion + version_command_prefix_system + fileSystem;
+                        updateVersion = updateVersion + version_command_prefix_system + sysVersion;
                     }
                     // アップデートターゲット:パーティション名,ファイル名,バージョン,アップデートターゲットビットマップ,対象か否か,ファイルがない時にエラーとするか
                     (string partitionName, string fileName, string version, uint targetBit, bool targetEnabled, bool required)[] targetTable =
                     {
-                        (ubi_volume_name_bootfs, ubi_file_name_bootfs, fileSystem, update_status_bit_bootfs, updateSystem, true),
-                        (ubi_volume_name_rootfs, ubi_file_name_rootfs, fileSystem, update_status_bit_rootfs, updateSystem, true),
-                        (mtd_partition_name_fsbl_1, mtd_file_name_fsbl, fileFsbl, update_status_bit_fsbl_1, updateFsbl, true),
-                        (mtd_partition_name_fsbl_2, mtd_file_name_fsbl, fileFsbl, update_status_bit_fsbl_2, updateFsbl, true),
-                        (mtd_partition_name_fip_1, mtd_file_name_fip,  fileFip, update_status_bit_fip_1,  updateFip,  true),
-                        (mtd_partition_name_fip_2, mtd_file_name_fip,  fileFip, update_status_bit_fip_2,  updateFip,  true),
+                        (ubi_volume_name_bootfs, ubi_file_name_bootfs, sysVersion, update_status_bit_bootfs, updateSystem, true),
+                        (ubi_volume_name_rootfs, ubi_file_name_rootfs, sysVersion, update_status_bit_rootfs, updateSystem, true),
+                        (mtd_partition_name_fsbl_1, mtd_file_name_fsbl, fsblVersion, update_status_bit_fsbl_1, updateFsbl, true),
+                        (mtd_partition_name_fsbl_2, mtd_file_name_fsbl, fsblVersion, update_status_bit_fsbl_2, updateFsbl, true),
+                        (mtd_partition_name_fip_1, mtd_file_name_fip,  fipVersion, update_status_bit_fip_1,  updateFip,  true),
+                        (mtd_partition_name_fip_2, mtd_file_name_fip,  fipVersion, update_status_bit_fip_2,  updateFip,  true),
                     };                   
                     // アップデートターゲットを構築
                     List<(string PartitionName, string FileName, string Version)> targets = new List<(string, string, string)>();                    
@@ -627,8 +624,7 @@ namespace Updater
                     {
                         if ( port.BytesToRead > 0 )
                         {
-                            string received = port.ReadExisting();
-                            buffer += received;
+                            buffer += port.ReadExisting();
 
                             int pos = buffer.IndexOf(version_reply, StringComparison.Ordinal);
                             if ( pos != -1 )
@@ -654,10 +650,7 @@ namespace Updater
                                 }
 
                                 port.Close();
-                                (string sysVersion, string fipVersion, string fsblVersion) versionCurrent = ReadFileVersion();
-                                string versionSystem = versionCurrent.sysVersion;
-                                string versionFip = versionCurrent.fipVersion;
-                                string versionFsbl = versionCurrent.fsblVersion;
+                                (string versionSystem, string versionFip, string versionFsbl) = ReadFileVersion();
 
                                 string versionSystemDisplay = version_display_label_system + ": " + deviceVersionSystem;
                                 // SYSTEM always shows the bundled version when one is known, even
