@@ -411,7 +411,7 @@ namespace Updater
             // ポートネーム
             if ( string.IsNullOrEmpty( portName ) )
             {
-                MessageBox.Show( "No device found.", message_error, MessageBoxButtons.OK, MessageBoxIcon.Warning );
+                MessageBox.Show( device_not_found, message_error, MessageBoxButtons.OK, MessageBoxIcon.Warning );
                 return;
             }
             // BoardTable
